@@ -1,0 +1,40 @@
+using Microsoft.Extensions.DependencyInjection;
+using TaoQRChuyenTien.ViewModels;
+
+namespace TaoQRChuyenTien.Views
+{
+    public partial class ThemSuaQrPage : ContentPage
+    {
+        private readonly ThemSuaQrViewModel _vm;
+        private bool _daLoad;
+
+        public ThemSuaQrPage(ThemSuaQrViewModel vm)
+        {
+            InitializeComponent();
+            BindingContext = _vm = vm;
+        }
+
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            // L?n ??u: LoadAsync (t?o/ load QrId). C¸c l?n sau (quay l?i t? M¸y tÝnh)
+            // ch? c?n lÁm m?i n?i dung m?u theo giao d?ch/s? ti?n v?a c?p nh?t.
+            if (_daLoad) { await _vm.RefreshNoiDungMauCommand.ExecuteAsync(null); return; }
+            // Set before awaiting so a reappearance during loading does not start a second load.
+            _daLoad = true;
+            await _vm.LoadAsync();
+        }
+
+        private async void OnMoMayTinhClicked(object? sender, EventArgs e)
+        {
+            // M? l?p tÝnh ? d?ng trˆn l?p TaoQR (khŰng r?i kh?i form t?o/s?a QR).
+            var page = new MayTinhPage(
+                Handler!.MauiContext!.Services.GetRequiredService<MayTinhViewModel>(),
+                _vm.SoTien ?? 0);
+            // A confirmed amount of zero or less clears the amount to null instead of storing it,
+            // so only positive values become the transfer amount.
+            page.SoTienXacNhan += soTien => _vm.SoTien = soTien > 0 ? soTien : null;
+            await Navigation.PushModalAsync(new NavigationPage(page));
+        }
+    }
+}
