@@ -168,3 +168,12 @@ public class LicenseResult
     public static LicenseResult Loi(string msg) =>
         new() { Status = LicenseStatus.Loi, Message = msg };
 }
+
+public enum LicenseStatus
+{
+    ConHan,
+    HetHan,
+    CanDangNhap,
+    LoiMang,
+    Loi
+}

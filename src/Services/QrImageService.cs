@@ -43,8 +43,8 @@ public class QrImageService
         using var qrCodeData  = qrGenerator.CreateQrCode(vietQrString, QRCodeGenerator.ECCLevel.Q);
         using var qrPngCode   = new PngByteQRCode(qrCodeData);
 
-        // pixelsPerModuleCount=20 → QR đủ nét khi phóng to
-        var qrPngBytes = qrPngCode.GetGraphic(pixelsPerModuleCount: 20, drawQuietZones: true);
+        // pixelsPerModule=20 → QR đủ nét khi phóng to
+        var qrPngBytes = qrPngCode.GetGraphic(pixelsPerModule: 20, drawQuietZones: true);
         // The PNG from QRCoder is decoded into a bitmap so it can be drawn onto a taller canvas
         // that also holds the text.
         using var qrSkData  = SkiaSharp.SKData.CreateCopy(qrPngBytes);

@@ -19,3 +19,10 @@ public class Bank
     public string Keywords { get; set; }
     public bool Deprecated { get; set; }
 }
+
+/// <summary>Giá trị transferSupport của danh bạ ngân hàng VietQR.</summary>
+public enum VietQRStatus
+{
+    NotSupported = 0,
+    TransferSupported = 1
+}

@@ -160,8 +160,8 @@ public partial class ChiaSeQRViewModel : BaseViewModel
     {
         switch (lic.Status)
         {
-            case LicenseStatus.ChuaDangNhap:
-            case LicenseStatus.LocalHetHan:
+            case LicenseStatus.CanDangNhap:
+            case LicenseStatus.HetHan:
                 await AlertAsync("Cần đăng nhập / gia hạn",
                     lic.Message ?? "Vui lòng đăng nhập hoặc gia hạn để tiếp tục.", "OK");
                 App.GoToLogin();

@@ -62,8 +62,8 @@ public partial class ThongTinPage : ContentPage
         try
         {
             SetBusy(true);
-            string url = $"{ApiConfig.Domain}ThongTinThanhVienMobile" +
-                         $"?NgonNgu={ApiConfig.NgonNgu}&MaPhanMem={ApiConfig.AppCode}";
+            string url = $"{ApiConfig.BaseUrl}ThongTinThanhVienMobile" +
+                         $"?NgonNgu={ApiConfig.NgonNgu}&MaPhanMem={ApiConfig.MaPhanMem}";
 
             using var client = new HttpClient();
             client.DefaultRequestHeaders.Add("token", ApiConfig.Token);
@@ -132,8 +132,8 @@ public partial class ThongTinPage : ContentPage
             // because the tick-based name rarely repeats.
             File.Copy(dbPath, tempFile, overwrite: true);
 
-            string url = $"{ApiConfig.Domain}UploadFileBackup" +
-                         $"?FileName={fileName}&MaPhanMem={ApiConfig.AppCode}" +
+            string url = $"{ApiConfig.BaseUrl}UploadFileBackup" +
+                         $"?FileName={fileName}&MaPhanMem={ApiConfig.MaPhanMem}" +
                          $"&PhienBan={ApiConfig.PhienBan}&NgonNgu={ApiConfig.NgonNgu}";
 
             using var client = new HttpClient();
@@ -170,8 +170,8 @@ public partial class ThongTinPage : ContentPage
             SetBusy(true);
 
             // Bước 1: hỏi thông tin bản sao lưu cuối
-            string checkUrl = ApiConfig.Domain + "LayThongTinFileBackupCuoi" +
-                              $"?MaPhanMem={ApiConfig.AppCode}&PhienBan={ApiConfig.PhienBan}&NgonNgu={ApiConfig.NgonNgu}";
+            string checkUrl = ApiConfig.BaseUrl + "LayThongTinFileBackupCuoi" +
+                              $"?MaPhanMem={ApiConfig.MaPhanMem}&PhienBan={ApiConfig.PhienBan}&NgonNgu={ApiConfig.NgonNgu}";
 
             using var client = new HttpClient();
             client.DefaultRequestHeaders.Add("token", ApiConfig.Token);
@@ -299,8 +299,8 @@ public partial class ThongTinPage : ContentPage
         try
         {
             SetBusy(true);
-            string url = $"{ApiConfig.Domain}CheckUpdate" +
-                         $"?ProductCode={ApiConfig.AppCode}" +
+            string url = $"{ApiConfig.BaseUrl}CheckUpdate" +
+                         $"?ProductCode={ApiConfig.MaPhanMem}" +
                          $"&ProductVersion={AppInfo.Current.VersionString.Replace(".", "")}" +
                          $"&NgonNgu={ApiConfig.NgonNgu}";
 
