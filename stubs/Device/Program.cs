@@ -1,0 +1,12 @@
+// Phone stand-in's start: opens the app on a data folder (and, when given, a server stand-in's
+// address), prints the page it opened on and the tab titles, and exits 0.
+using DienThoaiGia;
+
+var thuMuc = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "TaoQRChuyenTien-dienthoai");
+var dt = DienThoai.KhoiDong(thuMuc, args.Length > 1 ? args[1] : null);
+Console.WriteLine("Trang: " + dt.Window.Page!.GetType().Name);
+if (dt.Shell is { } shell)
+    foreach (var tab in shell.Items.SelectMany(i => i.Items))
+        Console.WriteLine("Tab: " + tab.Title);
+Console.WriteLine("Đang hiện: " + dt.TrangHienTai.GetType().Name);
+return 0;

@@ -1,0 +1,39 @@
+using DienThoaiGia;
+using TaoQRChuyenTien.Data;
+using TaoQRChuyenTien.Models;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TaoQRChuyenTien.Tests;
+
+/// <summary>Mở app qua điện thoại giả trên một thư mục dữ liệu mới.</summary>
+static class MoApp
+{
+    public static DienThoai KhoiDong(string? server = null) =>
+        DienThoai.KhoiDong(Path.Combine(Path.GetTempPath(), "tqr-test", Guid.NewGuid().ToString("N")), server);
+
+    public static DatabaseService Db(this DienThoai dt) => dt.Services.GetRequiredService<DatabaseService>();
+
+    public static async Task<List<NganHang>> ThemNganHangAsync(this DienThoai dt)
+    {
+        await dt.Db().UpsertNganHangsAsync(new List<NganHang>
+        {
+            new() { Bin = "970415", Code = "ICB", TenVietTat = "VietinBank", TenDayDu = "Ngân hàng TMCP Công thương Việt Nam", LogoUrl = "https://example.invalid/icb.png" },
+            new() { Bin = "970436", Code = "VCB", TenVietTat = "Vietcombank", TenDayDu = "Ngân hàng TMCP Ngoại Thương Việt Nam" },
+            new() { Bin = "970418", Code = "BIDV", TenVietTat = "BIDV", TenDayDu = "Ngân hàng TMCP Đầu tư và Phát triển Việt Nam" },
+        });
+        return await dt.Db().GetNganHangsAsync();
+    }
+
+    public static async Task<TaiKhoanNganHang> ThemTaiKhoanAsync(this DienThoai dt, bool macDinh = true, string so = "0123456789")
+    {
+        var nh = (await dt.ThemNganHangAsync()).First(x => x.Bin == "970415");
+        var tk = new TaiKhoanNganHang { IdNganHang = nh.Id, SoTaiKhoan = so, ChuTaiKhoan = "NGUYEN VAN A", LaMacDinh = macDinh };
+        await dt.Db().SaveTaiKhoanAsync(tk);
+        return tk;
+    }
+
+    public static T Tim<T>(this Page trang, Func<T, bool> dk) where T : Element => DienThoai.Tim<T>(trang).First(dk);
+
+    public static Entry O(this Page trang, string placeholder) => trang.Tim<Entry>(e => e.Placeholder?.Contains(placeholder) == true);
+}
