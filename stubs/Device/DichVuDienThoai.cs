@@ -156,16 +156,91 @@ sealed class DeviceInfoGia : IDeviceInfo
     public DeviceType DeviceType => DeviceType.Virtual;
 }
 
-/// <summary>One dispatcher for every thread: work runs at once on the calling thread.</summary>
-sealed class DispatcherGia : IDispatcher, IDispatcherProvider
+/// <summary>
+/// The phone's main (UI) thread: one thread that runs posted work in order. The app, its awaits and
+/// the dispatcher all come back to it, as on a phone.
+/// </summary>
+sealed class LuongChinh : SynchronizationContext, IDispatcher, IDispatcherProvider
 {
-    public bool IsDispatchRequired => false;
-    public bool Dispatch(Action action) { action(); return true; }
+    private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _hang = new();
+    private readonly Thread _luong;
+    public List<Exception> LoiChuaXuLy { get; } = new();
+
+    public LuongChinh()
+    {
+        _luong = new Thread(Chay) { IsBackground = true, Name = "DienThoaiGia-UI" };
+        _luong.Start();
+    }
+
+    private void Chay()
+    {
+        SetSynchronizationContext(this);
+        foreach (var (viec, trangThai) in _hang.GetConsumingEnumerable())
+        {
+            try { viec(trangThai); }
+            catch (Exception ex) { LoiChuaXuLy.Add(ex); Console.Error.WriteLine(ex); }
+        }
+    }
+
+    public void Dung() => _hang.CompleteAdding();
+
+    public override void Post(SendOrPostCallback d, object? state)
+    {
+        if (!_hang.IsAddingCompleted) _hang.Add((d, state));
+    }
+
+    public override void Send(SendOrPostCallback d, object? state)
+    {
+        if (!IsDispatchRequired) { d(state); return; }
+        using var xong = new ManualResetEventSlim();
+        Post(_ => { try { d(state); } finally { xong.Set(); } }, null);
+        xong.Wait();
+    }
+
+    public override SynchronizationContext CreateCopy() => this;
+
+    /// <summary>Runs an async piece of work on the main thread and ends when it ends.</summary>
+    public Task ChayAsync(Func<Task> viec)
+    {
+        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Post(async _ =>
+        {
+            try { await viec(); tcs.SetResult(); }
+            catch (Exception ex) { tcs.SetException(ex); }
+        }, null);
+        return tcs.Task;
+    }
+
+    public bool IsDispatchRequired => Thread.CurrentThread != _luong;
+    public bool Dispatch(Action action) { Post(_ => action(), null); return true; }
     public bool DispatchDelayed(TimeSpan delay, Action action)
     {
-        Task.Delay(delay).ContinueWith(_ => action());
+        Task.Delay(delay).ContinueWith(_ => Dispatch(action));
         return true;
     }
     public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
     public IDispatcher GetForCurrentThread() => this;
+}
+
+/// <summary>
+/// The phone's file reading: on plain net10.0, FileBase.OpenReadAsync (the picked photo's stream)
+/// has no platform part, so the stand-in supplies it as a file read.
+/// </summary>
+static class DocFileGia
+{
+    private static bool _daCai;
+
+    public static void CaiDat()
+    {
+        if (_daCai) return;
+        _daCai = true;
+        var goc = typeof(FileBase).GetMethod("PlatformOpenReadAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        new HarmonyLib.Harmony("DienThoaiGia").Patch(goc, prefix: new HarmonyLib.HarmonyMethod(typeof(DocFileGia), nameof(Doc)));
+    }
+
+    private static bool Doc(FileBase __instance, ref Task<Stream> __result)
+    {
+        __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
+        return false;
+    }
 }

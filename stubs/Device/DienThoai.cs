@@ -44,10 +44,22 @@ public sealed class DienThoai : IPlatformApplication
     private DienThoai(string thuMuc) => ThuMuc = Directory.CreateDirectory(thuMuc).FullName;
 
     /// <summary>
-    /// Installs the phone's services on the data folder and starts the app. With a server address,
-    /// the app's outside calls are pointed at it.
+    /// Installs the phone's services on the data folder, starts the app on the phone's main thread
+    /// and runs the scenario there (a person's taps and reads). With a server address, the app's
+    /// outside calls are pointed at it. Fails when the app crashed with an unhandled exception.
     /// </summary>
-    public static DienThoai KhoiDong(string thuMuc, string? diaChiServer = null)
+    public static async Task ChayAsync(string thuMuc, string? diaChiServer, Func<DienThoai, Task> kichBan)
+    {
+        var luong = new LuongChinh();
+        try
+        {
+            await luong.ChayAsync(() => kichBan(KhoiDong(thuMuc, diaChiServer, luong)));
+        }
+        finally { luong.Dung(); }
+        if (luong.LoiChuaXuLy.Count > 0) throw new AggregateException("App gặp lỗi không xử lý", luong.LoiChuaXuLy);
+    }
+
+    private static DienThoai KhoiDong(string thuMuc, string? diaChiServer, LuongChinh luong)
     {
         var dt = new DienThoai(thuMuc);
         CaiDat(typeof(Preferences), "SetDefault", new PreferencesGia(Path.Combine(dt.ThuMuc, "preferences.json")));
@@ -60,7 +72,8 @@ public sealed class DienThoai : IPlatformApplication
         CaiDat(typeof(MediaPicker), "SetDefault", new MediaPickerGia(dt));
         CaiDat(typeof(AppInfo), "SetCurrent", new AppInfoGia(dt));
         CaiDat(typeof(DeviceInfo), "SetCurrent", new DeviceInfoGia());
-        DispatcherProvider.SetCurrent(new DispatcherGia());
+        DispatcherProvider.SetCurrent(luong);
+        DocFileGia.CaiDat();
 
         if (diaChiServer != null)
         {
@@ -160,8 +173,9 @@ public sealed class DienThoai : IPlatformApplication
     public static IEnumerable<T> Tim<T>(Element goc) where T : Element =>
         ((IVisualTreeElement)goc).GetVisualTreeDescendants().OfType<T>();
 
+    /// <summary>The button with this text, else the first whose text holds it.</summary>
     public static Button Nut(Element goc, string chu) =>
-        Tim<Button>(goc).First(b => b.Text != null && b.Text.Contains(chu));
+        Tim<Button>(goc).FirstOrDefault(b => b.Text == chu) ?? Tim<Button>(goc).First(b => b.Text?.Contains(chu) == true);
 
     public static Label Nhan(Element goc, string chu) =>
         Tim<Label>(goc).First(l => l.Text != null && l.Text.Contains(chu));

@@ -3,10 +3,13 @@
 using DienThoaiGia;
 
 var thuMuc = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "TaoQRChuyenTien-dienthoai");
-var dt = DienThoai.KhoiDong(thuMuc, args.Length > 1 ? args[1] : null);
-Console.WriteLine("Trang: " + dt.Window.Page!.GetType().Name);
-if (dt.Shell is { } shell)
-    foreach (var tab in shell.Items.SelectMany(i => i.Items))
-        Console.WriteLine("Tab: " + tab.Title);
-Console.WriteLine("Đang hiện: " + dt.TrangHienTai.GetType().Name);
+await DienThoai.ChayAsync(thuMuc, args.Length > 1 ? args[1] : null, async dt =>
+{
+    Console.WriteLine("Trang: " + dt.Window.Page!.GetType().Name);
+    if (dt.Shell is { } shell)
+        foreach (var tab in shell.Items.SelectMany(i => i.Items))
+            Console.WriteLine("Tab: " + tab.Title);
+    var trang = await dt.ChoTrangAsync(p => p.BindingContext != null);
+    Console.WriteLine("Đang hiện: " + trang.GetType().Name);
+});
 return 0;

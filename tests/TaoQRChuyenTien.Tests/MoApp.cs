@@ -9,8 +9,8 @@ namespace TaoQRChuyenTien.Tests;
 /// <summary>Mở app qua điện thoại giả trên một thư mục dữ liệu mới.</summary>
 static class MoApp
 {
-    public static DienThoai KhoiDong(string? server = null) =>
-        DienThoai.KhoiDong(Path.Combine(Path.GetTempPath(), "tqr-test", Guid.NewGuid().ToString("N")), server);
+    public static Task Chay(Func<DienThoai, Task> kichBan, string? server = null) =>
+        DienThoai.ChayAsync(Path.Combine(Path.GetTempPath(), "tqr-test", Guid.NewGuid().ToString("N")), server, kichBan);
 
     public static DatabaseService Db(this DienThoai dt) => dt.Services.GetRequiredService<DatabaseService>();
 
@@ -18,7 +18,7 @@ static class MoApp
     {
         await dt.Db().UpsertNganHangsAsync(new List<NganHang>
         {
-            new() { Bin = "970415", Code = "ICB", TenVietTat = "VietinBank", TenDayDu = "Ngân hàng TMCP Công thương Việt Nam", LogoUrl = "https://example.invalid/icb.png" },
+            new() { Bin = "970415", Code = "ICB", TenVietTat = "VietinBank", TenDayDu = "Ngân hàng TMCP Công thương Việt Nam" },
             new() { Bin = "970436", Code = "VCB", TenVietTat = "Vietcombank", TenDayDu = "Ngân hàng TMCP Ngoại Thương Việt Nam" },
             new() { Bin = "970418", Code = "BIDV", TenVietTat = "BIDV", TenDayDu = "Ngân hàng TMCP Đầu tư và Phát triển Việt Nam" },
         });

@@ -7,9 +7,8 @@ namespace TaoQRChuyenTien.Tests;
 public class TaiKhoanTests
 {
     [Fact]
-    public async Task ThemSuaTimXoaTaiKhoan()
+    public Task ThemSuaTimXoaTaiKhoan() => MoApp.Chay(async dt =>
     {
-        var dt = MoApp.KhoiDong();
         await dt.ThemNganHangAsync();
         var trang = (NganHangPage)await dt.MoTabAsync("Ngân hàng");
 
@@ -67,5 +66,5 @@ public class TaiKhoanTests
         Assert.Equal("Xóa tài khoản", dt.HopThoais[n].TieuDe);
         await DienThoai.ChoAsync(() => nhVm.TaiKhoans.Count == 0);
         Assert.Empty(await dt.Db().GetTaiKhoansAsync());
-    }
+    });
 }
