@@ -36,4 +36,13 @@ static class MoApp
     public static T Tim<T>(this Page trang, Func<T, bool> dk) where T : Element => DienThoai.Tim<T>(trang).First(dk);
 
     public static Entry O(this Page trang, string placeholder) => trang.Tim<Entry>(e => e.Placeholder?.Contains(placeholder) == true);
+
+    /// <summary>Lưu một QR của tài khoản (mặc định không logo để khỏi gọi mạng).</summary>
+    public static async Task<QrDaTao> ThemQrAsync(this DienThoai dt, TaiKhoanNganHang tk, string noiDung, bool laMau = false, int stt = 0)
+    {
+        var qr = new QrDaTao { IdNganHang = tk.IdNganHang, SoTaiKhoan = tk.SoTaiKhoan, ChuTaiKhoan = tk.ChuTaiKhoan,
+            SoTien = 50000, NoiDungChuyenTien = noiDung, LaMau = laMau, SoThuTuMau = stt, HienLogo = false };
+        await dt.Db().SaveQrAsync(qr);
+        return qr;
+    }
 }
