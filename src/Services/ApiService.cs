@@ -10,7 +10,14 @@ namespace TaoQRChuyenTien.Services;
 /// </summary>
 public class ApiService
 {
-    private const string BanksUrl = "https://api.vietqr.io/v2/banks";
+    private const string KeyBanksUrl = "api_vietqr_banks_url";
+
+    /// <summary>Địa chỉ danh bạ ngân hàng, lưu trong Preferences; mặc định là VietQR.io.</summary>
+    public static string BanksUrl
+    {
+        get => Preferences.Get(KeyBanksUrl, "https://api.vietqr.io/v2/banks");
+        set => Preferences.Set(KeyBanksUrl, value);
+    }
 
     private readonly HttpClient _http;
 

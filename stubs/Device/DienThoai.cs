@@ -23,9 +23,6 @@ public record HopThoai(string? TieuDe, string? NoiDung, string? Chap, string? Hu
 
 public sealed class DienThoai : IPlatformApplication
 {
-    /// <summary>Preferences key under which ApiService reads the bank list's address.</summary>
-    public const string KhoaDiaChiNganHang = "api_vietqr_banks_url";
-
     public IServiceProvider Services { get; private set; } = null!;
     public IApplication Application { get; private set; } = null!;
     public Window Window { get; private set; } = null!;
@@ -78,7 +75,7 @@ public sealed class DienThoai : IPlatformApplication
         if (diaChiServer != null)
         {
             var goc = diaChiServer.TrimEnd('/');
-            Preferences.Set(KhoaDiaChiNganHang, goc + "/v2/banks");
+            TaoQRChuyenTien.Services.ApiService.BanksUrl = goc + "/v2/banks";
         }
 
         // Như AppDelegate: MauiProgram.CreateMauiApp(), IPlatformApplication.Current, cửa sổ của App.

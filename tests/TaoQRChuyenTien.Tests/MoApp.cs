@@ -1,4 +1,5 @@
 using DienThoaiGia;
+using Microsoft.AspNetCore.Builder;
 using TaoQRChuyenTien.Data;
 using TaoQRChuyenTien.Models;
 
@@ -11,6 +12,18 @@ static class MoApp
 {
     public static Task Chay(Func<DienThoai, Task> kichBan, string? server = null) =>
         DienThoai.ChayAsync(Path.Combine(Path.GetTempPath(), "tqr-test", Guid.NewGuid().ToString("N")), server, kichBan);
+
+    /// <summary>Chạy kịch bản với máy chủ giả đang chạy trên một cổng trống.</summary>
+    public static async Task ChayVoiMayChu(Func<DienThoai, WebApplication, Task> kichBan)
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var cong = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        await using var mayChu = MayChuGia.MayChu.Tao(cong);
+        await mayChu.StartAsync();
+        await Chay(dt => kichBan(dt, mayChu), $"http://127.0.0.1:{cong}");
+    }
 
     public static DatabaseService Db(this DienThoai dt) => dt.Services.GetRequiredService<DatabaseService>();
 
