@@ -3,7 +3,12 @@ namespace TaoQRChuyenTien.Helpers;
 public static class ApiConfig
 {
     // ── Cấu hình API ─────────────────────────────────────────────────────────
-    public const string BaseUrl       = "https://api.nornetro.com/api/";
+    /// <summary>Địa chỉ dịch vụ tài khoản, lưu trong Preferences như Token.</summary>
+    public static string BaseUrl
+    {
+        get => Preferences.Get("BaseUrl", "https://api.nornetro.com/api/");
+        set => Preferences.Set("BaseUrl", value);
+    }
     public const string MaPhanMem     = "com.nornetro.taoqrchuyentien";
     public const string PhienBan      = "1.0";
     public const string NgonNgu       = "vi";

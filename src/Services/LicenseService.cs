@@ -51,7 +51,7 @@ public class LicenseService
             http.DefaultRequestHeaders.Add("token", ApiConfig.Token);
 
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
-            var resp = await http.PostAsync("https://api.nornetro.com/api/TruyCapPhanMemMobile", content);
+            var resp = await http.PostAsync(ApiConfig.BaseUrl + "TruyCapPhanMemMobile", content);
             string json = await resp.Content.ReadAsStringAsync();
 
             // Every non-2xx code, including server faults, is reported as expired rather than as a

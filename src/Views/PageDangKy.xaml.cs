@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Maui.Controls;
+using TaoQRChuyenTien.Helpers;
 
 namespace TaoQRChuyenTien.Views;
 
@@ -74,7 +75,7 @@ public partial class PageDangKy : ContentPage
 
             using var client = new HttpClient();
             using var content = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
-            var response = await client.PostAsync("https://api.nornetro.example/api/DangKyMobile", content);
+            var response = await client.PostAsync(ApiConfig.BaseUrl + "DangKyMobile", content);
             var raw = await response.Content.ReadAsStringAsync();
 
             if (response.IsSuccessStatusCode)

@@ -94,7 +94,7 @@ public partial class PageDangNhap : ContentPage
 
             using var client = new HttpClient();
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            var response = await client.PostAsync("https://api.nornetro.example/api/DangNhapMobile", content);
+            var response = await client.PostAsync(ApiConfig.BaseUrl + "DangNhapMobile", content);
             var body = await response.Content.ReadAsStringAsync();
 
             if (response.IsSuccessStatusCode)

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Maui.Controls;
+using TaoQRChuyenTien.Helpers;
 
 namespace TaoQRChuyenTien.Views;
 
@@ -55,7 +56,7 @@ public partial class PageDatMatKhauMoi : ContentPage
             var json = JsonSerializer.Serialize(request);
             using var client = new HttpClient();
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            var response = await client.PostAsync("https://api.qrservice.example/api/DatMatKhauMoiMobile", content);
+            var response = await client.PostAsync(ApiConfig.BaseUrl + "DatMatKhauMoiMobile", content);
             var body = await response.Content.ReadAsStringAsync();
 
             if (response.IsSuccessStatusCode)
@@ -64,9 +65,10 @@ public partial class PageDatMatKhauMoi : ContentPage
                 // page is still on the stack.
                 PasswordReset?.Invoke();
                 await DisplayAlertAsync("Thành công", "Đổi mật khẩu thành công. Vui lòng đăng nhập lại.", "OK");
-                // Two pops leave both this page and the one beneath it, which returns to the login
-                // screen only if this page was pushed directly above a single earlier page.
-                await Navigation.PopAsync();
+                // The page beneath (Quên mật khẩu) is removed first, then this page is popped, so the
+                // login screen shows. A second PopAsync after the first would do nothing: a popped
+                // page's Navigation no longer reaches the stack.
+                Navigation.RemovePage(Navigation.NavigationStack[^2]);
                 await Navigation.PopAsync();
             }
             else

@@ -106,7 +106,7 @@ public partial class PageGiaHan : ContentPage
         try
         {
             SetBusy(true);
-            var url = "https://api.nornetro.com/api/ThongTinThanhVienMobile?NgonNgu=vi&MaPhanMem=com.nornetro.taoqrchuyentien";
+            var url = ApiConfig.BaseUrl + "ThongTinThanhVienMobile?NgonNgu=vi&MaPhanMem=com.nornetro.taoqrchuyentien";
 
             using var client = NewClient();
             var response = await client.GetAsync(url);
@@ -267,7 +267,7 @@ public partial class PageGiaHan : ContentPage
             using var client = NewClient();
             using var content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
 
-            var url = "https://api.nornetro.com/api/DichVu/TaoQRCodeChuyenKhoanMobile";
+            var url = ApiConfig.BaseUrl + "DichVu/TaoQRCodeChuyenKhoanMobile";
             var response = await client.PostAsync(url, content);
             var body = await response.Content.ReadAsStringAsync();
 
@@ -315,7 +315,7 @@ public partial class PageGiaHan : ContentPage
     {
         try
         {
-            var url = "https://api.nornetro.com/api/DichVu/LayDanhSachHinhThucThanhToan?NgonNgu=vi";
+            var url = ApiConfig.BaseUrl + "DichVu/LayDanhSachHinhThucThanhToan?NgonNgu=vi";
             // This endpoint takes no token, so a bare client is used instead of NewClient.
             using var client = new HttpClient();
             var response = await client.GetAsync(url);

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using TaoQRChuyenTien.Helpers;
 
 namespace TaoQRChuyenTien.Views;
 
@@ -44,7 +45,7 @@ public partial class PageQuenMatKhau : ContentPage
             using var client = new HttpClient();
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await client.PostAsync(
-                "https://api.service.example/api/YeuCauMaXacNhanDoiMatKhau", content);
+                ApiConfig.BaseUrl + "YeuCauMaXacNhanDoiMatKhau", content);
             var body = await response.Content.ReadAsStringAsync();
 
             if (response.IsSuccessStatusCode)

@@ -76,6 +76,7 @@ public sealed class DienThoai : IPlatformApplication
         {
             var goc = diaChiServer.TrimEnd('/');
             TaoQRChuyenTien.Services.ApiService.BanksUrl = goc + "/v2/banks";
+            TaoQRChuyenTien.Helpers.ApiConfig.BaseUrl = goc + "/api/";
         }
 
         // Như AppDelegate: MauiProgram.CreateMauiApp(), IPlatformApplication.Current, cửa sổ của App.

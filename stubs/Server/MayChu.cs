@@ -1,5 +1,5 @@
 // Server stand-in for the app's outside servers, on 127.0.0.1: the VietQR bank directory
-// (GET /v2/banks, from banks.json).
+// (GET /v2/banks, from banks.json) and a plain stand-in of the account service (DichVuTaiKhoan).
 using System.Text.Json;
 
 namespace MayChuGia;
@@ -12,7 +12,10 @@ public static class MayChu
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls($"http://127.0.0.1:{cong}");
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
+        builder.Services.AddSingleton<KhoDuLieu>();
         var app = builder.Build();
+        DichVuTaiKhoan.Map(app, app.Services.GetRequiredService<KhoDuLieu>());
 
         // Danh bạ ngân hàng VietQR.
         app.MapGet("/v2/banks", () =>

@@ -58,4 +58,22 @@ static class MoApp
         await dt.Db().SaveQrAsync(qr);
         return qr;
     }
+
+    public static MayChuGia.KhoDuLieu Kho(this WebApplication mayChu) => mayChu.Services.GetRequiredService<MayChuGia.KhoDuLieu>();
+
+    /// <summary>Một người dùng có sẵn trên máy chủ giả.</summary>
+    public static MayChuGia.NguoiDung ThemNguoiDung(this WebApplication mayChu) =>
+        mayChu.Kho().NguoiDungs["an"] = new MayChuGia.NguoiDung
+            { TenDangNhap = "an", Email = "an@example.com", MatKhau = "mk1", TenThat = "Nguyen Van An", SoDienThoai = "0901234567" };
+
+    /// <summary>Phiên đăng nhập sẵn (token máy chủ biết) cho các công việc cần đăng nhập.</summary>
+    public static void DangNhapSan(this WebApplication mayChu)
+    {
+        mayChu.ThemNguoiDung();
+        mayChu.Kho().Tokens["tk-an"] = "an";
+        Helpers.ApiConfig.Token = "tk-an";
+        Helpers.ApiConfig.TenDangNhap = "an";
+    }
+
+    public static T Ten<T>(this Page trang, string ten) where T : Element => trang.FindByName<T>(ten);
 }
