@@ -184,9 +184,11 @@ sealed class LuongChinh : SynchronizationContext, IDispatcher, IDispatcherProvid
 
     public void Dung() => _hang.CompleteAdding();
 
+    /// <summary>Work posted after the run ended is dropped, as on a closed app.</summary>
     public override void Post(SendOrPostCallback d, object? state)
     {
-        if (!_hang.IsAddingCompleted) _hang.Add((d, state));
+        try { _hang.Add((d, state)); }
+        catch (InvalidOperationException) { }
     }
 
     public override void Send(SendOrPostCallback d, object? state)

@@ -46,8 +46,9 @@ public class NoiDungMauTests
 
         // Xóa sau khi xác nhận; từ chối thì giữ lại.
         dt.TraLoi.Enqueue(false);
+        var n = dt.HopThoais.Count;
         DienThoai.Bam(DienThoai.Dong(cv, vm.DanhSach[0]), "Xóa");
-        await Task.Delay(200);
+        await dt.ChoHopThoaiAsync(n + 1);
         Assert.Equal(2, (await dt.Db().GetNoiDungMauAsync()).Count);
         DienThoai.Bam(DienThoai.Dong(cv, vm.DanhSach[0]), "Xóa");
         await DienThoai.ChoAsync(() => vm.DanhSach.Count == 1);

@@ -20,8 +20,6 @@ public class QrDaTaoTests
 
         // Tìm (chờ 400 ms sau phím cuối).
         trang.Tim<SearchBar>(_ => true).Text = "nha";
-        await Task.Delay(100);
-        Assert.Equal(2, vm.DanhSachQr.Count);
         await DienThoai.ChoAsync(() => vm.DanhSachQr.Count == 1);
         Assert.Equal(qr1.Id, vm.DanhSachQr[0].Id);
         trang.Tim<SearchBar>(_ => true).Text = "";

@@ -105,7 +105,9 @@ public class ThemSuaQrTests
 
         DienThoai.Bam(form, "±");
         mt = await dt.ChoTrangAsync<MayTinhPage>();
-        foreach (var k in new[] { "9", "×", "3" }) DienThoai.Bam(mt, k);
+        Assert.Equal("12500", ((MayTinhViewModel)mt.BindingContext).BieuThuc);
+        foreach (var k in new[] { "C", "9", "×", "3", "−", "8", "÷", "4" }) DienThoai.Bam(mt, k);
+        Assert.Equal("25", ((MayTinhViewModel)mt.BindingContext).KetQua);
         DienThoai.Bam(mt, "Hủy");
         await dt.ChoTrangAsync<ThemSuaQrPage>();
         Assert.Equal(12500, vm.SoTien);
