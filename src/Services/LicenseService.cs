@@ -99,9 +99,9 @@ public class LicenseService
             && (DateTime.UtcNow - last) < ChuKyCheck)
             return null;
         var res = await KiemTraAsync();
-        // Network failures leave the stored time unchanged, so the next launch retries. Any other
-        // result, even expired or not logged in, returns null for the next six hours.
-        if (res.Status != LicenseStatus.LoiMang)
+        // Only a result that grants use stores the time, so the next six hours skip the check. A
+        // refusal or a network failure leaves it unchanged, so the next share asks again.
+        if (res.DuocPhep)
             Preferences.Set(KeyLanCheckCuoi, DateTime.UtcNow.ToString("o"));
         return res;
     }

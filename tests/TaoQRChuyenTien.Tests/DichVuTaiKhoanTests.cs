@@ -184,36 +184,44 @@ public class DichVuTaiKhoanTests
         await DienThoai.ChoAsync(() => tt.Ten<Label>("lblBanQuyen").Text == "Chưa mua bản quyền.");
     });
 
-    static async Task ChiaSeQrMauAsync(DienThoai dt)
+    static async Task<PageDangNhap> ChiaSeQrMauAsync(DienThoai dt)
     {
-        await dt.ThemQrAsync(await dt.ThemTaiKhoanAsync(), "Mau", laMau: true);
-        // Hết 10 ngày dùng thử.
-        Preferences.Set("trial_ngay_cai", DateTime.UtcNow.AddDays(-11).ToString("o"));
         var trang = await dt.MoTabAsync("Chia sẻ QR");
         var vm = (ViewModels.ChiaSeQRViewModel)trang.BindingContext;
         await DienThoai.ChoAsync(() => vm.DanhSachQr.Count == 1);
         DienThoai.Bam(DienThoai.Dong(trang.Tim<CollectionView>(_ => true), vm.DanhSachQr[0]), "Chia sẻ");
-        await dt.ChoTrangAsync<PageDangNhap>();
+        var dn = await dt.ChoTrangAsync<PageDangNhap>();
         Assert.Equal("Cần đăng nhập / gia hạn", dt.HopThoais[^1].TieuDe);
         Assert.Empty(dt.DaChiaSe);
+        return dn;
     }
 
     [Fact]
-    public async Task HetDungThu_BanQuyenTuChoi_KhongChiaSeMoDangNhap()
+    public Task HetDungThu_BanQuyenTuChoi_KhongChiaSeMoDangNhap() => MoApp.ChayVoiMayChu(async (dt, mayChu) =>
     {
-        await MoApp.ChayVoiMayChu(async (dt, mayChu) =>
+        await dt.ThemQrAsync(await dt.ThemTaiKhoanAsync(), "Mau", laMau: true);
+        // Hết 10 ngày dùng thử.
+        Preferences.Set("trial_ngay_cai", DateTime.UtcNow.AddDays(-11).ToString("o"));
+        var dn = await ChiaSeQrMauAsync(dt);
+        Assert.Equal(0, mayChu.Kho().SoLanHoiBanQuyen);
+
+        DienThoai.Cham(DienThoai.Nhan(dn, "Đăng ký"));
+        var dk = await dt.ChoTrangAsync<PageDangKy>();
+        dk.Ten<Entry>("txtTenDangNhap").Text = "binh";
+        dk.Ten<Entry>("txtEmail").Text = "binh@example.com";
+        dk.Ten<Entry>("txtMatKhau").Text = "abc";
+        dk.Ten<Entry>("txtNhacLaiMatKhau").Text = "abc";
+        DienThoai.Bam(dk.Ten<Button>("btnDangKy"));
+        await dt.ChoTrangAsync<PageDangNhap>();
+        // Lời từ chối không được nhớ: mỗi lần chia sẻ đều hỏi lại máy chủ bản quyền.
+        for (int lan = 1; lan <= 2; lan++)
         {
-            mayChu.DangNhapSan();
-            await ChiaSeQrMauAsync(dt);
-            Assert.Equal(1, mayChu.Kho().SoLanHoiBanQuyen);
+            await DienVaDangNhapAsync(dt, dn, "binh", "abc");
+            dn = await ChiaSeQrMauAsync(dt);
+            Assert.Equal(lan, mayChu.Kho().SoLanHoiBanQuyen);
             Assert.Equal("Tài khoản chưa mua bản quyền hoặc đã hết hạn.", dt.HopThoais[^1].NoiDung);
-        });
-        await MoApp.ChayVoiMayChu(async (dt, mayChu) =>
-        {
-            await ChiaSeQrMauAsync(dt);
-            Assert.Equal(0, mayChu.Kho().SoLanHoiBanQuyen);
-        });
-    }
+        }
+    });
 
     [Fact]
     public Task LienKetVaLienHe_TrinhDuyetMailGoiCaiDat() => MoApp.ChayVoiMayChu(async (dt, mayChu) =>
