@@ -25,6 +25,15 @@ public class DichVuTaiKhoanTests
         await DienThoai.ChoAsync(() => dt.Window.Page is AppShell || dt.HopThoais.Count > n);
     }
 
+    static void DienVaDangKy(PageDangKy dk, string nhacLaiMatKhau)
+    {
+        dk.Ten<Entry>("txtTenDangNhap").Text = "binh";
+        dk.Ten<Entry>("txtEmail").Text = "binh@example.com";
+        dk.Ten<Entry>("txtMatKhau").Text = "abc";
+        dk.Ten<Entry>("txtNhacLaiMatKhau").Text = nhacLaiMatKhau;
+        DienThoai.Bam(dk.Ten<Button>("btnDangKy"));
+    }
+
     [Fact]
     public Task DangNhap_ThieuTruongSaiMatKhauRoiThanhCong() => MoApp.ChayVoiMayChu(async (dt, mayChu) =>
     {
@@ -48,11 +57,7 @@ public class DichVuTaiKhoanTests
         var dn = await MoDangNhapAsync(dt);
         DienThoai.Cham(DienThoai.Nhan(dn, "Đăng ký"));
         var dk = await dt.ChoTrangAsync<PageDangKy>();
-        dk.Ten<Entry>("txtTenDangNhap").Text = "binh";
-        dk.Ten<Entry>("txtEmail").Text = "binh@example.com";
-        dk.Ten<Entry>("txtMatKhau").Text = "abc";
-        dk.Ten<Entry>("txtNhacLaiMatKhau").Text = "abd";
-        DienThoai.Bam(dk.Ten<Button>("btnDangKy"));
+        DienVaDangKy(dk, "abd");
         await dt.ChoHopThoaiAsync(1);
         Assert.Equal("Hai mật khẩu không khớp.", dt.HopThoais[0].NoiDung);
         Assert.Empty(mayChu.Kho().NguoiDungs);
@@ -207,11 +212,7 @@ public class DichVuTaiKhoanTests
 
         DienThoai.Cham(DienThoai.Nhan(dn, "Đăng ký"));
         var dk = await dt.ChoTrangAsync<PageDangKy>();
-        dk.Ten<Entry>("txtTenDangNhap").Text = "binh";
-        dk.Ten<Entry>("txtEmail").Text = "binh@example.com";
-        dk.Ten<Entry>("txtMatKhau").Text = "abc";
-        dk.Ten<Entry>("txtNhacLaiMatKhau").Text = "abc";
-        DienThoai.Bam(dk.Ten<Button>("btnDangKy"));
+        DienVaDangKy(dk, "abc");
         await dt.ChoTrangAsync<PageDangNhap>();
         // Lời từ chối không được nhớ: mỗi lần chia sẻ đều hỏi lại máy chủ bản quyền.
         for (int lan = 1; lan <= 2; lan++)
