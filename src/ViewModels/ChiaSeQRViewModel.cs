@@ -52,8 +52,9 @@ public partial class ChiaSeQRViewModel : BaseViewModel
     [RelayCommand]
     public async Task LoadAsync()
     {
-        // A load requested while another load or a share is running is dropped, not queued.
-        if (IsBusy) return;
+        // A load requested while another load or a share is running is dropped, not queued; the
+        // refresh spinner is stopped here since a share does not reset it.
+        if (IsBusy) { IsRefreshing = false; return; }
         try
         {
             IsBusy = true;

@@ -34,7 +34,7 @@ public partial class NganHangViewModel : BaseViewModel
     [RelayCommand]
     public async Task LoadAsync()
     {
-        if (IsBusy) return;
+        if (IsBusy) { IsRefreshing = false; return; }
         try
         {
             IsBusy = true;

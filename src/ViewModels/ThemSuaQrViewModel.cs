@@ -258,8 +258,9 @@ public partial class ThemSuaQrViewModel : BaseViewModel
         if (idTkDangChon is { } id and not 0)
             TaiKhoanChon = TaiKhoans.FirstOrDefault(x => x.Id == id);
 
-        // QrId 0 means a new code: the saved default styling is applied and the default account is
-        // selected. Otherwise the stored record replaces the form fields.
+        // QrId 0 means a new code: the saved default styling is applied on the first load (no account
+        // chosen yet), and the default account is selected unless one is already chosen. Otherwise
+        // the stored record replaces the form fields.
         if (QrId != 0)
         {
             var qr = await _db.GetQrByIdAsync(QrId);
@@ -300,10 +301,10 @@ public partial class ThemSuaQrViewModel : BaseViewModel
         }
         else
         {
-            ApDungSettings();
+            if (idTkDangChon is null) ApDungSettings();
             // If no account is marked as default, the first account is used. With an empty list
             // the selection is null.
-            TaiKhoanChon = TaiKhoans.FirstOrDefault(x => x.LaMacDinh) ?? TaiKhoans.FirstOrDefault();
+            TaiKhoanChon ??= TaiKhoans.FirstOrDefault(x => x.LaMacDinh) ?? TaiKhoans.FirstOrDefault();
         }
     }
     private async Task LoadNoiDungMauAsync()

@@ -19,13 +19,13 @@ public partial class ColorPickerPopup : Popup, INotifyPropertyChanged
     public ColorPickerPopup(string mauBanDau)
     {
         InitializeComponent();
-        BindingContext = this;
         TaoBangMau();
 
-        // Khởi tạo từ màu bắt đầu
+        // Khởi tạo từ màu bắt đầu, trước khi gắn binding để các thanh trượt đọc đúng giá trị
         var m = ParseColor(mauBanDau ?? "#000000");
         _r = m.Red * 255; _g = m.Green * 255; _b = m.Blue * 255;
         CapNhatXemTruoc();
+        BindingContext = this;
     }
 
     public double R { get => _r; set { _r = value; OnChanged(); } }

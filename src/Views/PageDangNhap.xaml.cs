@@ -59,10 +59,13 @@ public partial class PageDangNhap : ContentPage
     }
 
     /// <summary>
-    /// Pressing Enter in the password box follows the same path as the button, including the busy
-    /// guard.
+    /// Pressing Enter in the password box follows the same path as the button, and like the
+    /// disabled button does nothing while a login is in flight.
     /// </summary>
-    private void OnMatKhauCompleted(object sender, EventArgs e) => OnDangNhapClicked(sender, e);
+    private void OnMatKhauCompleted(object sender, EventArgs e)
+    {
+        if (btnDangNhap.IsEnabled) OnDangNhapClicked(sender, e);
+    }
 
     private async void OnDangNhapClicked(object sender, EventArgs e)
     {

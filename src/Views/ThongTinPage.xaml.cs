@@ -119,6 +119,7 @@ public partial class ThongTinPage : ContentPage
             return;
         }
 
+        string? tempFile = null;
         try
         {
             SetBusy(true);
@@ -127,7 +128,7 @@ public partial class ThongTinPage : ContentPage
             string fileName = $"DBMain{DateTime.Now.Ticks}.db";
 
             // copy ra file tạm cho an toàn (tránh database đang ghi giữa chừng)
-            string tempFile = Path.Combine(FileSystem.CacheDirectory, fileName);
+            tempFile = Path.Combine(FileSystem.CacheDirectory, fileName);
             // Uploading a copy means the bytes sent are a single snapshot; overwrite is allowed
             // because the tick-based name rarely repeats.
             File.Copy(dbPath, tempFile, overwrite: true);
@@ -150,21 +151,23 @@ public partial class ThongTinPage : ContentPage
                 await DisplayAlert("Hoàn tất", "Sao lưu thành công.", "OK");
             else
                 await DisplayAlert("Lỗi", "Sao lưu thất bại:\n" + ParseError(body), "OK");
-
-            // Deleting the temp copy is best effort; a failure here must not turn a finished
-            // upload into an error alert. If the upload throws, the copy stays in the cache
-            // directory.
-            try { File.Delete(tempFile); } catch { }
         }
         catch (Exception ex)
         {
             await DisplayAlert("Lỗi", "Sao lưu thất bại:\n" + ex.Message, "OK");
         }
-        finally { SetBusy(false); }
+        finally
+        {
+            // Deleting the temp copy is best effort, also when the upload throws; a failure here
+            // must not turn a finished upload into an error alert.
+            if (tempFile != null) try { File.Delete(tempFile); } catch { }
+            SetBusy(false);
+        }
     }
 
     private async void OnRestoreClicked(object sender, EventArgs e)
     {
+        string? tempDownload = null;
         try
         {
             SetBusy(true);
@@ -212,7 +215,7 @@ public partial class ThongTinPage : ContentPage
 
             // Bước 3: tải file về RA FILE TẠM trước, KHÔNG đụng đến file database thật
             // để đảm bảo tải xong hoàn toàn mới tiến hành thay thế
-            string tempDownload = Path.Combine(
+            tempDownload = Path.Combine(
                 FileSystem.CacheDirectory,
                 $"DBRestore{DateTime.Now.Ticks}.db");
 
@@ -250,7 +253,12 @@ public partial class ThongTinPage : ContentPage
         {
             await DisplayAlert("Lỗi", "Phục hồi thất bại:\n" + ex.Message, "OK");
         }
-        finally { SetBusy(false); }
+        finally
+        {
+            // A download that failed or came back empty leaves no temp file behind either.
+            if (tempDownload != null) try { File.Delete(tempDownload); } catch { }
+            SetBusy(false);
+        }
     }
 
     // ─── Action Menu, buttons ───────────────────────

@@ -17,9 +17,13 @@ public class NganHangTests
         Assert.False(ds.Single(x => x.Code == "VCB").LaViDienTu);
         Assert.Empty(dt.HopThoais);
 
+        // Kéo làm mới trong lúc đang cập nhật: vòng xoay vẫn tắt khi xong.
         DienThoai.BamToolbar(trang, "Cập nhật ngân hàng");
+        trang.Tim<RefreshView>(_ => true).IsRefreshing = true;
         await dt.ChoHopThoaiAsync(1);
         Assert.Equal("Đã cập nhật 11 ngân hàng.", dt.HopThoais[0].NoiDung);
+        await DienThoai.ChoAsync(() => !vm.IsBusy);
+        Assert.False(vm.IsRefreshing);
         var sau = await dt.Db().GetNganHangsAsync();
         Assert.Equal(ds.Select(x => (x.Id, x.Bin)).OrderBy(x => x.Id), sau.Select(x => (x.Id, x.Bin)).OrderBy(x => x.Id));
 

@@ -18,6 +18,9 @@ public class ThemSuaQrTests
         return (form, vm);
     }
 
+    static Border OMau(Page form, string loai) =>
+        form.Tim<Border>(b => b.GestureRecognizers.OfType<TapGestureRecognizer>().Any(g => loai.Equals(g.CommandParameter)));
+
     [Fact]
     public Task TaoQrDayDu_XemTruocChiaSeLuuSuaVaLuuCauHinh() => MoApp.Chay(async dt =>
     {
@@ -36,8 +39,7 @@ public class ThemSuaQrTests
         Assert.True(vm.LaMau);
 
         // Màu qua ColorPickerPopup.
-        var o = form.Tim<Border>(b => b.GestureRecognizers.OfType<TapGestureRecognizer>().Any(g => "sotien".Equals(g.CommandParameter)));
-        DienThoai.Cham(o);
+        DienThoai.Cham(OMau(form, "sotien"));
         var popup = await dt.ChoTrangAsync(p => p.Navigation.ModalStack.Count > 0 && DienThoai.Tim<ColorPickerPopup>(p).Any());
         popup.O("#RRGGBB").Text = "#FF0000";
         DienThoai.Bam(popup, "Chọn");
@@ -83,10 +85,24 @@ public class ThemSuaQrTests
         Assert.Single(await dt.Db().GetQrDaTaosAsync());
 
         // QR mới bắt đầu với cấu hình đã lưu.
+        var tk2 = await dt.ThemTaiKhoanAsync(macDinh: false, so: "999");
         (form, vm) = await MoFormAsync(dt);
         Assert.Equal("#FF0000", vm.MauChuSoTien);
         Assert.Equal(anh.Length > 0, vm.DuongDanLogoCaNhan != null);
         Assert.False(vm.DungLogoNganHang);
+
+        // Bảng màu mở với màu đang có trên các thanh trượt.
+        DienThoai.Cham(OMau(form, "sotien"));
+        popup = await dt.ChoTrangAsync(p => p.Navigation.ModalStack.Count > 0 && DienThoai.Tim<ColorPickerPopup>(p).Any());
+        Assert.Equal(new[] { 255.0, 0, 0 }, DienThoai.Tim<Slider>(popup).Select(s => s.Value));
+        DienThoai.Bam(popup, "Hủy");
+        await dt.ChoTrangAsync<ThemSuaQrPage>();
+
+        // Tải lại form giữ tài khoản đã chọn và màu đã sửa.
+        form.Tim<Picker>(_ => true).SelectedItem = vm.TaiKhoans.First(x => x.Id == tk2.Id);
+        vm.MauChuNhan = "#123456";
+        await vm.LoadCommand.ExecuteAsync(null);
+        Assert.Equal((tk2.Id, "#123456"), (vm.TaiKhoanChon!.Id, vm.MauChuNhan));
     });
 
     [Fact]
