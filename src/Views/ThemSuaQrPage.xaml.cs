@@ -17,8 +17,8 @@ namespace TaoQRChuyenTien.Views
         protected override async void OnAppearing()
         {
             base.OnAppearing();
-            // L?n ??u: LoadAsync (t?o/ load QrId). C¸c l?n sau (quay l?i t? M¸y tÝnh)
-            // ch? c?n lÁm m?i n?i dung m?u theo giao d?ch/s? ti?n v?a c?p nh?t.
+            // Lần đầu: LoadAsync (tạo/ load QrId). Các lần sau (quay lại từ Máy tính)
+            // chỉ cần làm mới nội dung mẫu theo giao dịch/số tiền vừa cập nhật.
             if (_daLoad) { await _vm.RefreshNoiDungMauCommand.ExecuteAsync(null); return; }
             // Set before awaiting so a reappearance during loading does not start a second load.
             _daLoad = true;
@@ -27,7 +27,7 @@ namespace TaoQRChuyenTien.Views
 
         private async void OnMoMayTinhClicked(object? sender, EventArgs e)
         {
-            // M? l?p tÝnh ? d?ng trˆn l?p TaoQR (khŰng r?i kh?i form t?o/s?a QR).
+            // Mở máy tính dạng modal phủ trên form (không rời khỏi form tạo/sửa QR).
             var page = new MayTinhPage(
                 Handler!.MauiContext!.Services.GetRequiredService<MayTinhViewModel>(),
                 _vm.SoTien ?? 0);
