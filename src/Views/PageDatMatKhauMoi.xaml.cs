@@ -8,19 +8,19 @@ namespace TaoQRChuyenTien.Views;
 
 public partial class PageDatMatKhauMoi : ContentPage
 {
-    private readonly string _email; // ← Field lưu email
+    private readonly string _email; // Field lưu email
 
     public event Action? PasswordReset;
 
     public PageDatMatKhauMoi(string email)
     {
         InitializeComponent();
-        _email = email; // ← Lưu email
+        _email = email; // Lưu email
     }
 
     private async void OnDatLaiClicked(object sender, EventArgs e)
     {
-        // ← Validation
+        // Validation
         if (string.IsNullOrWhiteSpace(txtMaXacNhan.Text))
         {
             await DisplayAlertAsync("Thiếu thông tin", "Vui lòng nhập mã xác nhận.", "OK");
@@ -50,7 +50,7 @@ public partial class PageDatMatKhauMoi : ContentPage
 
         try
         {
-            // ← Hiển thị loading
+            // Hiển thị loading
             SetBusy(true);
 
             var json = JsonSerializer.Serialize(request);
@@ -82,12 +82,12 @@ public partial class PageDatMatKhauMoi : ContentPage
         }
         finally
         {
-            // ← Ẩn loading
+            // Ẩn loading
             SetBusy(false);
         }
     }
 
-    // ← Toggle hiện/ẩn mật khẩu
+    // Toggle hiện/ẩn mật khẩu
     private void OnTogglePasswordClicked(object sender, EventArgs e)
     {
         txtMatKhau.IsPassword = !txtMatKhau.IsPassword;
