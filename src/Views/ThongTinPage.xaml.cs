@@ -205,9 +205,9 @@ public partial class ThongTinPage : ContentPage
             }
 
             // Bước 2: xác nhận - ghi đè sẽ mất dữ liệu hiện tại
-            string strRisk = string.IsNullOrEmpty(info.PhienBanBackup) ? "" : $" (Phiên bản {info.PhienBanBackup})";
+            string ghiChuPhienBan = string.IsNullOrEmpty(info.PhienBanBackup) ? "" : $" (Phiên bản {info.PhienBanBackup})";
             bool ok = await DisplayAlert("Phục hồi dữ liệu?",
-                $"Phục hồi bản sao lưu lúc {info.BackupLuc:dd/MM/yyyy HH:mm:ss}{strRisk}?\n\n" +
+                $"Phục hồi bản sao lưu lúc {info.BackupLuc:dd/MM/yyyy HH:mm:ss}{ghiChuPhienBan}?\n\n" +
                 "⚠ Dữ liệu hiện tại sẽ bị GHI ĐÈ. App sẽ thoát sau khi phục hồi, bạn cần mở lại.",
                 "Phục hồi", "Hủy");
             // Cancelling returns before anything is downloaded or touched.
