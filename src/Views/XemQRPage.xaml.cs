@@ -4,9 +4,6 @@ namespace TaoQRChuyenTien.Views;
 
 public partial class XemQRPage : ContentPage
 {
-    /// <summary>
-    /// Runs every time the page appears, so LoadAsync repeats on each return.
-    /// </summary>
     private readonly XemQRViewModel _vm;
 
     public XemQRPage(XemQRViewModel vm)
@@ -15,6 +12,9 @@ public partial class XemQRPage : ContentPage
         BindingContext = _vm = vm;
     }
 
+    /// <summary>
+    /// Runs every time the page appears, so LoadAsync repeats on each return.
+    /// </summary>
     protected override async void OnAppearing()
     {
         base.OnAppearing();
